@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using Polly;
 using Polly.Retry;
+using SQLite.Attributes;
 using SQLite.models;
 using System;
 using System.Collections.Concurrent;
