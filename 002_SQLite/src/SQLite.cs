@@ -25,7 +25,6 @@ namespace SQLite
         private static string _databasePath = null;
         private static string _connectionString = null;
         private static readonly object _logLock = new object();
-        private static readonly ConcurrentDictionary<string, Delegate> ExpressionCache = new ConcurrentDictionary<string, Delegate>();
         private static readonly ConcurrentDictionary<Type, (string Type, bool IsNullable)> TypeMapCache = new ConcurrentDictionary<Type, (string, bool)>();
         private static readonly ConcurrentDictionary<string, Dictionary<string, string>> TableSchemaCache = new ConcurrentDictionary<string, Dictionary<string, string>>();
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { WriteIndented = false, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
@@ -305,10 +304,13 @@ namespace SQLite
             {
                 if (value is string strVal)
                 {
+                    // Nullable targets, such as Guid? or DateTime?, are read as their underlying type.
+                    if (Nullable.GetUnderlyingType(targetType) != null) return ConvertValue(value, Nullable.GetUnderlyingType(targetType));
                     // Values stored as JSON-quoted strings, which BindParameter produces for
                     // enums, have their quotes removed first. For example, "\"Active\"" becomes
-                    // "Active", which Enum.TryParse can then read.
-                    if (strVal.StartsWith("\"") && strVal.EndsWith("\""))
+                    // "Active", which Enum.TryParse can then read. A string property keeps its
+                    // value exactly as stored.
+                    if (targetType != typeof(string) && strVal.StartsWith("\"") && strVal.EndsWith("\""))
                     {
                         try { strVal = JsonSerializer.Deserialize<string>(strVal, JsonOptions); } catch { }
                     }
@@ -519,8 +521,7 @@ namespace SQLite
                 var entityList = entities.ToList();
 
                 // All rows go in under one transaction, so any failure rolls back the whole batch.
-                // Entities handled before the failure keep IsPersisted = true and their save
-                // actions even though their rows were rolled back.
+                // Entities are marked persisted, with their save actions, only once it commits.
                 using var transaction = conn.BeginTransaction();
                 try
                 {
@@ -551,10 +552,13 @@ namespace SQLite
                         var result = await cmd.ExecuteScalarAsync(ct);
                         Guid returnedId = Guid.Parse(result?.ToString() ?? entity.ID.ToString());
                         resultIds.Add(returnedId);
+                    }
+                    transaction.Commit();
+                    foreach (var entity in entityList)
+                    {
                         entity.IsPersisted = true;
                         entity.SetSaveAction(async () => await UpdateAsync(entity, ct));
                     }
-                    transaction.Commit();
                     Log($"Bulk upserted {entityList.Count} entities in table '{tableName}'");
                     return resultIds;
                 }
@@ -696,7 +700,7 @@ namespace SQLite
                 Log($"Finding all in table '{tableName}': {sql}");
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
-                foreach (var param in parameters) cmd.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
+                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value is DBNull ? null : param.Value, param.Value?.GetType());
 
                 using var reader = await cmd.ExecuteReaderAsync(ct);
                 while (await reader.ReadAsync(ct))
@@ -745,7 +749,7 @@ namespace SQLite
                 {
                     var (whereClause, parameters) = BuildWhereClause(predicate, props.Select(p => p.Name.ToLower()).ToList(), propMap);
                     cmd.CommandText = $"SELECT * FROM \"{tableName}\" WHERE {whereClause} LIMIT 1;";
-                    foreach (var param in parameters) cmd.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
+                    foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value is DBNull ? null : param.Value, param.Value?.GetType());
                 }
 
                 Log($"Finding in table '{tableName}': {cmd.CommandText}");
@@ -811,7 +815,7 @@ namespace SQLite
                 var (whereClause, parameters) = BuildWhereClause(predicate, props.Select(p => p.Name.ToLower()).ToList(), propMap);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = $"SELECT COUNT(*) FROM \"{tableName}\" WHERE {whereClause};";
-                foreach (var param in parameters) cmd.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
+                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value is DBNull ? null : param.Value, param.Value?.GetType());
                 Log($"Counting in table '{tableName}': {cmd.CommandText}");
                 return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct));
             }
@@ -860,7 +864,7 @@ namespace SQLite
                 var (whereClause, parameters) = BuildWhereClause(predicate, props.Select(p => p.Name.ToLower()).ToList(), propMap);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = $"DELETE FROM \"{tableName}\" WHERE {whereClause};";
-                foreach (var param in parameters) cmd.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
+                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value is DBNull ? null : param.Value, param.Value?.GetType());
                 Log($"Removing from table '{tableName}': {cmd.CommandText}");
                 int rowsAffected = await cmd.ExecuteNonQueryAsync(ct);
                 Log($"Removed {rowsAffected} row(s) from table '{tableName}'.");
@@ -1195,7 +1199,7 @@ namespace SQLite
                                     var dto = new DateTimeOffset(dt, TimeSpan.Zero);
                                     return dto;
                                 }
-                                var result = Convert.ChangeType(operand, unary.Type);
+                                var result = Convert.ChangeType(operand, Nullable.GetUnderlyingType(unary.Type) ?? unary.Type);
                                 return result;
                             }
                             catch (Exception ex)
@@ -1266,17 +1270,9 @@ namespace SQLite
 
                 // Reached only when no case above returned, for example a parameter that is not
                 // the entity parameter. The whole node is compiled as a parameterless lambda and
-                // invoked.
-                string key = expression.ToString();
-                if (!ExpressionCache.TryGetValue(key, out var cached))
-                {
-                    // Compiled delegates are keyed by the expression's ToString text, so two
-                    // expressions that print the same text share one delegate. Captured closure
-                    // values are read at invoke time, not at compile time.
-                    cached = Expression.Lambda(expression).Compile();
-                    ExpressionCache.TryAdd(key, cached);
-                }
-                object result2 = cached.DynamicInvoke();
+                // invoked. It is compiled anew each time, since the node holds this call's
+                // captured values.
+                object result2 = Expression.Lambda(expression).Compile().DynamicInvoke();
                 return result2;
             }
             catch (Exception ex)
@@ -1327,7 +1323,7 @@ namespace SQLite
                     {
                         propertyName = grandParentMember.Member.Name.ToLower();
                         if (!propertyNames.Contains(propertyName)) throw new ArgumentException($"Property '{propertyName}' does not exist in the entity");
-                        jsonKey = leftMember.Member.Name;
+                        jsonKey = JsonOptions.PropertyNamingPolicy.ConvertName(leftMember.Member.Name);
                         valueExpression = binaryExpression.Right;
                         isJsonProperty = true;
                         isLeftProperty = true;
@@ -1464,9 +1460,8 @@ namespace SQLite
             switch (binaryExpression.NodeType)
             {
                 case ExpressionType.Equal:
-                    // Only a literal null constant turns = into IS. A variable that holds null
-                    // reaches the DBNull path further down with "=", and "= NULL" never matches in
-                    // SQL.
+                    // A literal null constant turns = into IS here. A variable that holds null
+                    // is turned into IS NULL further down, since "= NULL" never matches in SQL.
                     operatorStr = valueExpression is ConstantExpression ce2 && ce2.Value == null ? "IS" : "=";
                     break;
                 case ExpressionType.NotEqual:
@@ -1490,11 +1485,13 @@ namespace SQLite
 
             if (columnExpression == null)
             {
-                columnExpression = $"\"{propertyName}\"";
+                // A JSON member is read with json_extract under its camelCase key, as the JSON is
+                // stored, for example x.Address.City becomes json_extract("address", '$.city').
+                columnExpression = isJsonProperty ? $"json_extract(\"{propertyName}\", '$.{jsonKey}')" : $"\"{propertyName}\"";
                 // The Length case earlier records only the parent string property as propertyName.
                 // This step wraps that column in LENGTH(), so x.Name.Length > 3 becomes
                 // LENGTH("name") > @param_N.
-                if (binaryExpression.Left is MemberExpression me && 
+                if (!isJsonProperty && binaryExpression.Left is MemberExpression me && 
                     me.Expression is MemberExpression parentMe && 
                     me.Member.Name == "Length")
                 {
@@ -1536,27 +1533,16 @@ namespace SQLite
             {
                 value = EvaluateExpression(valueExpression, entityParameter) ?? DBNull.Value;
             }
-            // A null comparison needs IS / IS NOT NULL with no parameter bound. A parameter bound
-            // to NULL never compares equal.
-            if (value == DBNull.Value && (operatorStr == "IS" || operatorStr == "IS NOT"))
+            // A null comparison needs IS / IS NOT NULL with no parameter bound, whether the null
+            // is a literal or a variable. A parameter bound to NULL never compares equal.
+            if (value == DBNull.Value && (operatorStr == "IS" || operatorStr == "IS NOT" || operatorStr == "=" || operatorStr == "!="))
             {
-                return $"{columnExpression} {operatorStr} NULL";
+                return $"{columnExpression} {(operatorStr == "IS" || operatorStr == "=" ? "IS" : "IS NOT")} NULL";
             }
             // The parameter name must be built from Count before the Add call. Adding first would
             // make the name point at the next, still unused slot.
             string paramName = $"param_{parameters.Count}";
             parameters.Add(paramName, value);
-            if (isJsonProperty)
-            {
-                // For JSON columns the comparison is made against json_extract on the member name
-                // exactly as written, with its case kept, for example '$.City'. The stored JSON
-                // uses camelCase, so a member whose name starts with a capital letter may not
-                // match.
-                return value == DBNull.Value ? 
-                    (operatorStr == "=" ? $"json_extract(\"{propertyName}\", '$.{jsonKey}') IS NULL" : 
-                     $"json_extract(\"{propertyName}\", '$.{jsonKey}') IS NOT NULL") : 
-                    $"json_extract(\"{propertyName}\", '$.{jsonKey}') {operatorStr} @{paramName}";
-            }
             return isLeftProperty ? $"{columnExpression} {operatorStr} @{paramName}" : $"@{paramName} {operatorStr} {columnExpression}";
         }
 
@@ -1654,11 +1640,11 @@ namespace SQLite
                             string val = EvaluateExpression(value, entityParameter)?.ToString();
                             if (val == null) throw new ArgumentException("Contains value cannot be null");
                             string paramName = $"param_{parameters.Count}";
-                            // LIKE wildcards that appear inside val are not escaped, so % or _
-                            // typed by the caller still act as wildcards. SQLite's LIKE is
+                            // LIKE wildcards and the escape character inside val are escaped, so % or _
+                            // typed by the caller match themselves. SQLite's LIKE is
                             // case-insensitive only for ASCII letters.
-                            parameters.Add(paramName, $"%{val}%");
-                            return $"\"{propName}\" LIKE @{paramName}";
+                            parameters.Add(paramName, $"%{Regex.Replace(val, @"[\\%_]", @"\$0")}%");
+                            return $"\"{propName}\" LIKE @{paramName} ESCAPE '\\'";
                         }
                         throw new ArgumentException("Contains target must be an entity property");
                     }
@@ -1674,8 +1660,8 @@ namespace SQLite
                             string val = EvaluateExpression(value, entityParameter)?.ToString();
                             if (val == null) throw new ArgumentException("StartsWith value cannot be null");
                             string paramName = $"param_{parameters.Count}";
-                            parameters.Add(paramName, $"{val}%");
-                            return $"\"{propName}\" LIKE @{paramName}";
+                            parameters.Add(paramName, $"{Regex.Replace(val, @"[\\%_]", @"\$0")}%");
+                            return $"\"{propName}\" LIKE @{paramName} ESCAPE '\\'";
                         }
                         throw new ArgumentException("StartsWith target must be an entity property");
                     }
@@ -1691,8 +1677,8 @@ namespace SQLite
                             string val = EvaluateExpression(value, entityParameter)?.ToString();
                             if (val == null) throw new ArgumentException("EndsWith value cannot be null");
                             string paramName = $"param_{parameters.Count}";
-                            parameters.Add(paramName, $"%{val}");
-                            return $"\"{propName}\" LIKE @{paramName}";
+                            parameters.Add(paramName, $"%{Regex.Replace(val, @"[\\%_]", @"\$0")}");
+                            return $"\"{propName}\" LIKE @{paramName} ESCAPE '\\'";
                         }
                         throw new ArgumentException("EndsWith target must be an entity property");
                     }
@@ -1767,10 +1753,11 @@ namespace SQLite
                     if (value == null) throw new ArgumentException("Contains value cannot be null");
                     string paramName = $"param_{parameters.Count}";
                     parameters.Add(paramName, value);
-                    // The same parameter is used on both sides of IN, so the test looks for the
-                    // evaluated value inside a JSON array of itself. It does not look inside the
-                    // evaluated collection, which is never bound.
-                    return $"@{paramName} IN (SELECT value FROM json_each(@{paramName}))";
+                    // The collection is bound as a JSON array, by BindParameter, and the value is
+                    // looked for among its elements.
+                    string collectionParamName = $"param_{parameters.Count}";
+                    parameters.Add(collectionParamName, collection);
+                    return $"@{paramName} IN (SELECT value FROM json_each(@{collectionParamName}))";
                 }
 
                 throw new ArgumentException($"Unsupported method call: {methodCallExpression.Method.Name} on type {methodCallExpression.Method.DeclaringType}");
