@@ -11,7 +11,7 @@ public class PredicateTests : IAsyncLifetime
 
     private readonly Item _a = new Item
     {
-        Code = "A", Name = "a", Age = 30, Score = 5, Active = true, When = new DateTime(2020, 1, 1, 8, 30, 0),
+        Code = "A", Name = "a", Age = 30, Score = 5, Active = true, When = new DateTime(2020, 1, 1, 8, 30, 0), CreateTime = DateTimeOffset.UtcNow.AddHours(-1),
         Ref = Guid.NewGuid(), Due = new DateTime(2021, 1, 1), Address = new Address { City = "Oslo", Zip = 150 },
     };
     private readonly Item _b = new Item { Code = "B", Name = "aa", Age = 40, Address = new Address { City = "Rome" } };

@@ -42,8 +42,9 @@ public class BaseModel : INotifyPropertyChanged {
         if (e.PropertyName == nameof(IsLoading) || !IsPersisted || _saveAction == null)
             return;
 
+        DateTime changeTime;
         lock (_saveLock) {
-            _lastChangeTime = DateTime.UtcNow;
+            _lastChangeTime = changeTime = DateTime.UtcNow;
             // Cancelling the previous delay makes its handler end in the empty
             // OperationCanceledException catch, so a burst of edits produces one save.
             _debounceCts.Cancel();
@@ -55,8 +56,8 @@ public class BaseModel : INotifyPropertyChanged {
 
             lock (_saveLock) {
                 // A newer edit may have started its own delay without cancelling this one in time,
-                // so the save only runs once 500 ms have passed since the last change.
-                if ((DateTime.UtcNow - _lastChangeTime).TotalMilliseconds < 500)
+                // so the save only runs when no change has come since this one.
+                if (_lastChangeTime != changeTime)
                     return;
             }
 
