@@ -302,10 +302,16 @@ namespace SQLite
             if (value == null || value == DBNull.Value) return targetType.IsValueType && Nullable.GetUnderlyingType(targetType) == null ? Activator.CreateInstance(targetType) : null;
             try
             {
+                // Nullable targets, such as int? or Guid?, convert to the underlying type
+                // recursively. A null value already returned null at the top.
+                if (Nullable.GetUnderlyingType(targetType) != null)
+                {
+                    var underlyingType = Nullable.GetUnderlyingType(targetType);
+                    return ConvertValue(value, underlyingType);
+                }
+
                 if (value is string strVal)
                 {
-                    // Nullable targets, such as Guid? or DateTime?, are read as their underlying type.
-                    if (Nullable.GetUnderlyingType(targetType) != null) return ConvertValue(value, Nullable.GetUnderlyingType(targetType));
                     // Values stored as JSON-quoted strings, which BindParameter produces for
                     // enums, have their quotes removed first. For example, "\"Active\"" becomes
                     // "Active", which Enum.TryParse can then read. A string property keeps its
@@ -349,14 +355,6 @@ namespace SQLite
                 if (targetType == typeof(float) && value is double df) return (float)df;
                 if (targetType == typeof(decimal) && value is double dd) return (decimal)dd;
 
-                // Nullable targets convert to the underlying type recursively. A null value
-                // already returned null at the top.
-                if (Nullable.GetUnderlyingType(targetType) != null)
-                {
-                    var underlyingType = Nullable.GetUnderlyingType(targetType);
-                    return ConvertValue(value, underlyingType);
-                }
-
                 return Convert.ChangeType(value, targetType);
             }
             catch (Exception ex)
@@ -373,7 +371,7 @@ namespace SQLite
         /// </summary>
         private static void BindParameter(SqliteCommand cmd, string paramName, object value, Type propertyType)
         {
-            if (value == null)
+            if (value == null || value == DBNull.Value)
             {
                 cmd.Parameters.AddWithValue(paramName, DBNull.Value);
                 return;
@@ -700,7 +698,7 @@ namespace SQLite
                 Log($"Finding all in table '{tableName}': {sql}");
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
-                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value is DBNull ? null : param.Value, param.Value?.GetType());
+                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value, param.Value?.GetType());
 
                 using var reader = await cmd.ExecuteReaderAsync(ct);
                 while (await reader.ReadAsync(ct))
@@ -749,7 +747,7 @@ namespace SQLite
                 {
                     var (whereClause, parameters) = BuildWhereClause(predicate, props.Select(p => p.Name.ToLower()).ToList(), propMap);
                     cmd.CommandText = $"SELECT * FROM \"{tableName}\" WHERE {whereClause} LIMIT 1;";
-                    foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value is DBNull ? null : param.Value, param.Value?.GetType());
+                    foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value, param.Value?.GetType());
                 }
 
                 Log($"Finding in table '{tableName}': {cmd.CommandText}");
@@ -815,7 +813,7 @@ namespace SQLite
                 var (whereClause, parameters) = BuildWhereClause(predicate, props.Select(p => p.Name.ToLower()).ToList(), propMap);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = $"SELECT COUNT(*) FROM \"{tableName}\" WHERE {whereClause};";
-                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value is DBNull ? null : param.Value, param.Value?.GetType());
+                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value, param.Value?.GetType());
                 Log($"Counting in table '{tableName}': {cmd.CommandText}");
                 return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct));
             }
@@ -864,7 +862,7 @@ namespace SQLite
                 var (whereClause, parameters) = BuildWhereClause(predicate, props.Select(p => p.Name.ToLower()).ToList(), propMap);
                 using var cmd = conn.CreateCommand();
                 cmd.CommandText = $"DELETE FROM \"{tableName}\" WHERE {whereClause};";
-                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value is DBNull ? null : param.Value, param.Value?.GetType());
+                foreach (var param in parameters) BindParameter(cmd, "@" + param.Key, param.Value, param.Value?.GetType());
                 Log($"Removing from table '{tableName}': {cmd.CommandText}");
                 int rowsAffected = await cmd.ExecuteNonQueryAsync(ct);
                 Log($"Removed {rowsAffected} row(s) from table '{tableName}'.");
@@ -1460,12 +1458,12 @@ namespace SQLite
             switch (binaryExpression.NodeType)
             {
                 case ExpressionType.Equal:
-                    // A literal null constant turns = into IS here. A variable that holds null
-                    // is turned into IS NULL further down, since "= NULL" never matches in SQL.
-                    operatorStr = valueExpression is ConstantExpression ce2 && ce2.Value == null ? "IS" : "=";
+                    // A null value, literal or variable, turns = into IS further down, since
+                    // "= NULL" never matches in SQL.
+                    operatorStr = "=";
                     break;
                 case ExpressionType.NotEqual:
-                    operatorStr = valueExpression is ConstantExpression ce3 && ce3.Value == null ? "IS NOT" : "!=";
+                    operatorStr = "!=";
                     break;
                 case ExpressionType.GreaterThan:
                     operatorStr = ">";
@@ -1535,9 +1533,9 @@ namespace SQLite
             }
             // A null comparison needs IS / IS NOT NULL with no parameter bound, whether the null
             // is a literal or a variable. A parameter bound to NULL never compares equal.
-            if (value == DBNull.Value && (operatorStr == "IS" || operatorStr == "IS NOT" || operatorStr == "=" || operatorStr == "!="))
+            if (value == DBNull.Value && (operatorStr == "=" || operatorStr == "!="))
             {
-                return $"{columnExpression} {(operatorStr == "IS" || operatorStr == "=" ? "IS" : "IS NOT")} NULL";
+                return $"{columnExpression} {(operatorStr == "=" ? "IS" : "IS NOT")} NULL";
             }
             // The parameter name must be built from Count before the Add call. Adding first would
             // make the name point at the next, still unused slot.
@@ -1545,6 +1543,13 @@ namespace SQLite
             parameters.Add(paramName, value);
             return isLeftProperty ? $"{columnExpression} {operatorStr} @{paramName}" : $"@{paramName} {operatorStr} {columnExpression}";
         }
+
+        /// <summary>
+        /// Escapes LIKE's wildcards % and _, and the escape character itself, in a value from the
+        /// caller, so they match themselves in a pattern that ends with LikeEscape.
+        /// </summary>
+        private static string EscapeLike(string value) => Regex.Replace(value, @"[\\%_]", @"\$0");
+        private const string LikeEscape = "ESCAPE '\\'";
 
         /// <summary>
         /// Translates a string method or collection Contains call into a SQL fragment. Any new
@@ -1640,11 +1645,10 @@ namespace SQLite
                             string val = EvaluateExpression(value, entityParameter)?.ToString();
                             if (val == null) throw new ArgumentException("Contains value cannot be null");
                             string paramName = $"param_{parameters.Count}";
-                            // LIKE wildcards and the escape character inside val are escaped, so % or _
-                            // typed by the caller match themselves. SQLite's LIKE is
-                            // case-insensitive only for ASCII letters.
-                            parameters.Add(paramName, $"%{Regex.Replace(val, @"[\\%_]", @"\$0")}%");
-                            return $"\"{propName}\" LIKE @{paramName} ESCAPE '\\'";
+                            // LIKE wildcards typed by the caller match themselves (EscapeLike).
+                            // SQLite's LIKE is case-insensitive only for ASCII letters.
+                            parameters.Add(paramName, $"%{EscapeLike(val)}%");
+                            return $"\"{propName}\" LIKE @{paramName} {LikeEscape}";
                         }
                         throw new ArgumentException("Contains target must be an entity property");
                     }
@@ -1660,8 +1664,8 @@ namespace SQLite
                             string val = EvaluateExpression(value, entityParameter)?.ToString();
                             if (val == null) throw new ArgumentException("StartsWith value cannot be null");
                             string paramName = $"param_{parameters.Count}";
-                            parameters.Add(paramName, $"{Regex.Replace(val, @"[\\%_]", @"\$0")}%");
-                            return $"\"{propName}\" LIKE @{paramName} ESCAPE '\\'";
+                            parameters.Add(paramName, $"{EscapeLike(val)}%");
+                            return $"\"{propName}\" LIKE @{paramName} {LikeEscape}";
                         }
                         throw new ArgumentException("StartsWith target must be an entity property");
                     }
@@ -1677,8 +1681,8 @@ namespace SQLite
                             string val = EvaluateExpression(value, entityParameter)?.ToString();
                             if (val == null) throw new ArgumentException("EndsWith value cannot be null");
                             string paramName = $"param_{parameters.Count}";
-                            parameters.Add(paramName, $"%{Regex.Replace(val, @"[\\%_]", @"\$0")}");
-                            return $"\"{propName}\" LIKE @{paramName} ESCAPE '\\'";
+                            parameters.Add(paramName, $"%{EscapeLike(val)}");
+                            return $"\"{propName}\" LIKE @{paramName} {LikeEscape}";
                         }
                         throw new ArgumentException("EndsWith target must be an entity property");
                     }
