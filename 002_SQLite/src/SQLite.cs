@@ -102,7 +102,16 @@ namespace SQLite
 
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA synchronous=NORMAL; PRAGMA busy_timeout=5000;";
-            await cmd.ExecuteNonQueryAsync(ct);
+            try
+            {
+                await cmd.ExecuteNonQueryAsync(ct);
+            }
+            catch
+            {
+                // A failed PRAGMA leaves the caller no connection to dispose, so it is closed here.
+                conn.Dispose();
+                throw;
+            }
 
             return conn;
         }
@@ -470,9 +479,11 @@ namespace SQLite
                 // Execute and get the ID (either inserted or updated)
                 var result = await cmd.ExecuteScalarAsync(ct);
                 // If no row came back, the entity's own ID is used instead. Guid.Parse throws when
-                // the stored id text is not a GUID.
+                // the stored id text is not a GUID. An upsert onto an existing row gives the entity
+                // that row's id, so its later saves find it.
                 Guid returnedId = Guid.Parse(result?.ToString() ?? entity.ID.ToString());
                 Log($"Upserted row in table '{tableName}' with returned ID: {returnedId}");
+                entity.ID = returnedId;
                 entity.IsPersisted = true;
                 // The save action captures this call's CancellationToken, so later saves run under
                 // that same token.
@@ -519,7 +530,8 @@ namespace SQLite
                 var entityList = entities.ToList();
 
                 // All rows go in under one transaction, so any failure rolls back the whole batch.
-                // Entities are marked persisted, with their save actions, only once it commits.
+                // Entities take their rows' ids and are marked persisted, with their save actions,
+                // only once it commits.
                 using var transaction = conn.BeginTransaction();
                 try
                 {
@@ -552,6 +564,7 @@ namespace SQLite
                         resultIds.Add(returnedId);
                     }
                     transaction.Commit();
+                    for (int i = 0; i < entityList.Count; i++) entityList[i].ID = resultIds[i];
                     foreach (var entity in entityList)
                     {
                         entity.IsPersisted = true;
@@ -1295,7 +1308,7 @@ namespace SQLite
             string jsonKey = null;
             string columnExpression = null;
 
-            if (binaryExpression.Left is MemberExpression leftMember)
+            if (LookThroughEnumConvert(binaryExpression.Left) is MemberExpression leftMember)
             {
                 if (leftMember.Expression is MemberExpression parentMember && parentMember.Expression == entityParameter && 
                     leftMember.Member.Name == "Length" && parentMember.Type == typeof(string))
@@ -1367,7 +1380,7 @@ namespace SQLite
             // example, 5 < x.Age becomes @param_0 < "age".
             if (!isLeftProperty)
             {
-                if (binaryExpression.Right is MemberExpression rightMember && rightMember.Expression == entityParameter)
+                if (LookThroughEnumConvert(binaryExpression.Right) is MemberExpression rightMember && rightMember.Expression == entityParameter)
                 {
                     propertyName = rightMember.Member.Name.ToLower();
                     if (!propertyNames.Contains(propertyName)) throw new ArgumentException($"Property '{propertyName}' does not exist in the entity");
@@ -1550,6 +1563,13 @@ namespace SQLite
         /// </summary>
         private static string EscapeLike(string value) => Regex.Replace(value, @"[\\%_]", @"\$0");
         private const string LikeEscape = "ESCAPE '\\'";
+
+        /// <summary>
+        /// An enum property is compared through a Convert node to its underlying number, as in
+        /// x.Status == Status.Active. This gives the property inside that node.
+        /// </summary>
+        private static Expression LookThroughEnumConvert(Expression expression) =>
+            expression is UnaryExpression { NodeType: ExpressionType.Convert } convert && (Nullable.GetUnderlyingType(convert.Operand.Type) ?? convert.Operand.Type).IsEnum ? convert.Operand : expression;
 
         /// <summary>
         /// Translates a string method or collection Contains call into a SQL fragment. Any new

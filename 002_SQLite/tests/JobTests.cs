@@ -73,6 +73,9 @@ public class JobTests : IAsyncLifetime
         var same = new Item { Code = "A", Name = "second" };
         Assert.Equal(item.ID, await AddAsync(same));
         Assert.Equal("second", Assert.Single(await GetAllAsync<Item>()).Name);
+        same.Name = "third";
+        await UpdateAsync(same);
+        Assert.Equal((item.ID, true, "third"), (same.ID, same.IsPersisted, Assert.Single(await GetAllAsync<Item>()).Name));
     }
 
     [Fact]
@@ -81,6 +84,9 @@ public class JobTests : IAsyncLifetime
         var items = new List<Item> { new Item { Code = "A" }, new Item { Code = "B" }, new Item { Code = "C" } };
         Assert.Equal(items.Select(i => i.ID), await AddAsync(items));
         Assert.Equal(3, await CountAsync<Item>());
+        var again = new Item { Code = "B" };
+        await AddAsync(new List<Item> { again });
+        Assert.Equal(items[1].ID, again.ID);
 
         var fresh = new Item { Code = "D" };
         var clash = new Item { Code = "E", ID = items[0].ID };

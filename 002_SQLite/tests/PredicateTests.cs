@@ -11,7 +11,7 @@ public class PredicateTests : IAsyncLifetime
 
     private readonly Item _a = new Item
     {
-        Code = "A", Name = "a", Age = 30, Score = 5, Active = true, When = new DateTime(2020, 1, 1, 8, 30, 0), CreateTime = DateTimeOffset.UtcNow.AddHours(-1),
+        Code = "A", Name = "a", Age = 30, Score = 5, Active = true, Status = Status.Active, When = new DateTime(2020, 1, 1, 8, 30, 0), CreateTime = DateTimeOffset.UtcNow.AddHours(-1),
         Ref = Guid.NewGuid(), Due = new DateTime(2021, 1, 1), Address = new Address { City = "Oslo", Zip = 150 },
     };
     private readonly Item _b = new Item { Code = "B", Name = "aa", Age = 40, Address = new Address { City = "Rome" } };
@@ -44,6 +44,8 @@ public class PredicateTests : IAsyncLifetime
         Assert.Equal("A,C", await Codes(x => x.Age == 20 || x.Name == "a"));
         Assert.Equal("A,C", await Codes(x => !(x.Age > 30)));
         Assert.Equal("A", await Codes(x => x.Active));
+        Assert.Equal("A", await Codes(x => x.Status == Status.Active));
+        Assert.Equal("B,C,D,E", await Codes(x => Status.Active != x.Status));
         Assert.Equal("C", await Codes(x => x.Name == null));
         Assert.Equal("A,B,D,E", await Codes(x => x.Name != null));
     }
