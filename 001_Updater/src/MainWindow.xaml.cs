@@ -220,7 +220,8 @@ public partial class MainWindow : FluentWindow
 			// Step 4: Extract with progress
 			SetStatus("Installing update...", "");
 			ProgressBar.IsIndeterminate = false;
-			await ExtractWithProgressAsync(args.ZipPath, args.TargetPath);
+			string launchPath = Path.Combine(args.TargetPath, args.LaunchExe);
+			bool launchDeferred = await ExtractWithProgressAsync(args.ZipPath, args.TargetPath, launchPath);
 
 			// Step 5: Cleanup (non-fatal since temp files are often locked)
 			SetStatus("Cleaning up...", "");
@@ -237,10 +238,13 @@ public partial class MainWindow : FluentWindow
 
 			// Step 6: Launch Thor
 			SetStatus("Launching Thor...", "");
-			string launchPath = Path.Combine(args.TargetPath, args.LaunchExe);
 			UpdateLogger.Log("Launching: " + launchPath);
 
-			if (File.Exists(launchPath))
+			if (launchDeferred)
+			{
+				UpdateLogger.Log("Launch left to the deferred replace batch, after its copies");
+			}
+			else if (File.Exists(launchPath))
 			{
 				var psi = new System.Diagnostics.ProcessStartInfo
 				{
@@ -274,11 +278,12 @@ public partial class MainWindow : FluentWindow
 
 	/// <summary>
 	/// Extracts zip entry-by-entry to avoid deadlocking on WPF runtime DLLs.
-	/// Files that are locked get extracted to temp and replaced later via deferred batch.
+	/// Files that are locked get extracted to temp and replaced later via deferred batch,
+	/// which then launches the app. Returns whether any file was deferred.
 	/// </summary>
-	private async Task ExtractWithProgressAsync(string zipPath, string targetPath)
+	private async Task<bool> ExtractWithProgressAsync(string zipPath, string targetPath, string launchPath)
 	{
-		await Task.Run(() =>
+		return await Task.Run(() =>
 		{
 			using (var zip = ZipFile.OpenRead(zipPath))
 			{
@@ -305,7 +310,7 @@ public partial class MainWindow : FluentWindow
 					if (!TryExtractFile(entry, destPath))
 					{
 						// File is locked - extract to temp and defer replacement
-						string tempPath = Path.Combine(Path.GetTempPath(), "Thor_Update_" + entry.Name);
+						string tempPath = Path.Combine(Path.GetTempPath(), "Thor_Update_" + current + "_" + entry.Name);
 						try
 						{
 							entry.ExtractToFile(tempPath, overwrite: true);
@@ -315,6 +320,7 @@ public partial class MainWindow : FluentWindow
 						catch (Exception ex)
 						{
 							UpdateLogger.Log("Could not extract " + entry.FullName + ": " + ex.Message);
+							throw;
 						}
 					}
 
@@ -324,8 +330,9 @@ public partial class MainWindow : FluentWindow
 				// Schedule deferred files after we exit
 				if (deferred.Count > 0)
 				{
-					ScheduleDeferredReplace(deferred);
+					ScheduleDeferredReplace(deferred, launchPath, targetPath);
 				}
+				return deferred.Count > 0;
 			}
 		});
 	}
@@ -370,12 +377,14 @@ public partial class MainWindow : FluentWindow
 
 	/// <summary>
 	/// Creates and launches a hidden batch file that waits for this process to
-	/// exit, then copies deferred files into place and cleans up temp.
+	/// exit, then copies deferred files into place, launches the app and cleans up temp.
 	/// </summary>
-	private static void ScheduleDeferredReplace(List<(string TempPath, string DestPath)> files)
+	private static void ScheduleDeferredReplace(List<(string TempPath, string DestPath)> files, string launchPath, string workingDirectory)
 	{
 		int pid = Environment.ProcessId;
+		// The file is written as UTF-8, so cmd is told to read the lines below as UTF-8
 		var batch = "@echo off\r\n"
+			+ "chcp 65001 >NUL\r\n"
 			+ ":waitloop\r\n"
 			+ $"tasklist /FI \"PID eq {pid}\" 2>NUL | find \"{pid}\" >NUL\r\n"
 			+ "if not errorlevel 1 (\r\n"
@@ -391,6 +400,9 @@ public partial class MainWindow : FluentWindow
 			batch += $"del \"{safeTemp}\"\r\n";
 		}
 
+		// The app starts only after the copies, so it cannot lock the files they replace
+		string safeLaunch = launchPath.Replace("%", "%%");
+		batch += $"if exist \"{safeLaunch}\" start \"\" /D \"{workingDirectory.Replace("%", "%%")}\" \"{safeLaunch}\"\r\n";
 		batch += "del \"%~f0\"\r\n";
 
 		string batchPath = Path.Combine(Path.GetTempPath(), "thor_updater_replace.bat");
@@ -428,7 +440,7 @@ public partial class MainWindow : FluentWindow
 
 		try
 		{
-			var process = System.Diagnostics.Process.GetProcessById(pid);
+			using var process = System.Diagnostics.Process.GetProcessById(pid);
 			using var cts = new CancellationTokenSource(timeout);
 			try
 			{
