@@ -564,9 +564,10 @@ namespace SQLite
                         resultIds.Add(returnedId);
                     }
                     transaction.Commit();
-                    for (int i = 0; i < entityList.Count; i++) entityList[i].ID = resultIds[i];
-                    foreach (var entity in entityList)
+                    for (int i = 0; i < entityList.Count; i++)
                     {
+                        var entity = entityList[i];
+                        entity.ID = resultIds[i];
                         entity.IsPersisted = true;
                         entity.SetSaveAction(async () => await UpdateAsync(entity, ct));
                     }
