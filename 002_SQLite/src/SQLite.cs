@@ -315,8 +315,7 @@ namespace SQLite
                 // recursively. A null value already returned null at the top.
                 if (Nullable.GetUnderlyingType(targetType) != null)
                 {
-                    var underlyingType = Nullable.GetUnderlyingType(targetType);
-                    return ConvertValue(value, underlyingType);
+                    return ConvertValue(value, Nullable.GetUnderlyingType(targetType));
                 }
 
                 if (value is string strVal)
@@ -1143,8 +1142,7 @@ namespace SQLite
                             if (args.Length != 1) throw new ArgumentException("Convert.ToInt64 expects a single argument");
                             try
                             {
-                                long result = Convert.ToInt64(args[0]);
-                                return result;
+                                return Convert.ToInt64(args[0]);
                             }
                             catch (Exception ex)
                             {
@@ -1156,8 +1154,7 @@ namespace SQLite
                         {
                             if (args.Length != 1) throw new ArgumentException("string.IsNullOrEmpty expects a single argument");
                             object arg = args[0];
-                            bool result = arg == null || (string)arg == "";
-                            return result;
+                            return arg == null || (string)arg == "";
                         }
 
                         if (methodCall.Method.DeclaringType == typeof(string) && methodCall.Method.Name == "Contains")
@@ -1165,32 +1162,28 @@ namespace SQLite
                             if (args.Length != 1) throw new ArgumentException("string.Contains expects a single argument");
                             string value = args[0]?.ToString();
                             string target = instance?.ToString();
-                            bool result = target?.Contains(value, StringComparison.OrdinalIgnoreCase) ?? false;
-                            return result;
+                            return target?.Contains(value, StringComparison.OrdinalIgnoreCase) ?? false;
                         }
                         if (methodCall.Method.DeclaringType == typeof(string) && methodCall.Method.Name == "StartsWith")
                         {
                             if (args.Length != 1) throw new ArgumentException("string.StartsWith expects a single argument");
                             string value = args[0]?.ToString();
                             string target = instance?.ToString();
-                            bool result = target?.StartsWith(value, StringComparison.OrdinalIgnoreCase) ?? false;
-                            return result;
+                            return target?.StartsWith(value, StringComparison.OrdinalIgnoreCase) ?? false;
                         }
                         if (methodCall.Method.DeclaringType == typeof(string) && methodCall.Method.Name == "EndsWith")
                         {
                             if (args.Length != 1) throw new ArgumentException("string.EndsWith expects a single argument");
                             string value = args[0]?.ToString();
                             string target = instance?.ToString();
-                            bool result = target?.EndsWith(value, StringComparison.OrdinalIgnoreCase) ?? false;
-                            return result;
+                            return target?.EndsWith(value, StringComparison.OrdinalIgnoreCase) ?? false;
                         }
 
                         try
                         {
                             // Any other method is invoked by reflection with its evaluated
                             // arguments, so calls inside a predicate run in the client process.
-                            object result = methodCall.Method.Invoke(instance, args);
-                            return result;
+                            return methodCall.Method.Invoke(instance, args);
                         }
                         catch (Exception ex)
                         {
@@ -1208,11 +1201,9 @@ namespace SQLite
                                 // own Kind is not taken into account.
                                 if (operand is DateTime dt && unary.Type == typeof(DateTimeOffset))
                                 {
-                                    var dto = new DateTimeOffset(dt, TimeSpan.Zero);
-                                    return dto;
+                                    return new DateTimeOffset(dt, TimeSpan.Zero);
                                 }
-                                var result = Convert.ChangeType(operand, Nullable.GetUnderlyingType(unary.Type) ?? unary.Type);
-                                return result;
+                                return Convert.ChangeType(operand, Nullable.GetUnderlyingType(unary.Type) ?? unary.Type);
                             }
                             catch (Exception ex)
                             {
@@ -1221,8 +1212,7 @@ namespace SQLite
                         }
                         if (unary.NodeType == ExpressionType.Not && operand is bool boolOperand)
                         {
-                            bool result = !boolOperand;
-                            return result;
+                            return !boolOperand;
                         }
                         throw new ArgumentException($"Unsupported unary expression type: {unary.NodeType}");
 
@@ -1284,8 +1274,7 @@ namespace SQLite
                 // the entity parameter. The whole node is compiled as a parameterless lambda and
                 // invoked. It is compiled anew each time, since the node holds this call's
                 // captured values.
-                object result2 = Expression.Lambda(expression).Compile().DynamicInvoke();
-                return result2;
+                return Expression.Lambda(expression).Compile().DynamicInvoke();
             }
             catch (Exception ex)
             {
