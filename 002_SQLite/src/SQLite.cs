@@ -90,7 +90,7 @@ namespace SQLite
             // Only SQLITE_BUSY (code 5) is retried, up to three more attempts with waits of 2, 4
             // and 8 seconds. Other open errors throw right away.
             var policy = Policy
-                .Handle<SqliteException>(ex => ex.SqliteErrorCode == 5)
+                .Handle<SqliteException>(ex => ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_BUSY)
                 .WaitAndRetryAsync(3, retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt)), onRetry: (exception, timeSpan, retryCount, context) => Log($"Retry {retryCount} after {timeSpan.TotalSeconds}s due to: {exception.Message}"));
 
             var conn = await policy.ExecuteAsync(async (token) =>
