@@ -175,8 +175,7 @@ namespace SQLite
             // list. id is then added separately as the TEXT primary key.
             var columns = properties
                 .Where(p => p.Name.ToLower() != "id" && p.Name.ToLower() != "isloading" 
-                    && p.Name.ToLower() != "ispersisted" && p.GetCustomAttribute<NotMappedAttribute>() == null 
-                    && p.GetCustomAttribute<NotMappedAttribute>() == null)
+                    && p.Name.ToLower() != "ispersisted" && p.GetCustomAttribute<NotMappedAttribute>() == null)
                 .Select(p =>
                 {
                     var (type, isNullable) = GetSqlType(p.PropertyType);
@@ -216,8 +215,7 @@ namespace SQLite
                 Log($"Starting schema update for table '{tableName}'...");
                 var properties = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
                     .Where(p => p.Name.ToLower() != "id" && p.Name.ToLower() != "isloading" 
-                        && p.Name.ToLower() != "ispersisted" && p.GetCustomAttribute<NotMappedAttribute>() == null 
-                        && p.GetCustomAttribute<NotMappedAttribute>() == null)
+                        && p.Name.ToLower() != "ispersisted" && p.GetCustomAttribute<NotMappedAttribute>() == null)
                     .ToDictionary(p => p.Name.ToLower(), p => (Type: p.PropertyType, IsUnique: p.GetCustomAttribute<UniqueAttribute>() != null));
 
                 var existingCols = new HashSet<string>();
@@ -613,8 +611,7 @@ namespace SQLite
                 var props = typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance);
                 var updateCols = props
                     .Where(p => p.Name.ToLower() != "id" && p.Name.ToLower() != "isloading" 
-                        && p.Name.ToLower() != "ispersisted" && p.GetCustomAttribute<NotMappedAttribute>() == null 
-                        && p.GetCustomAttribute<NotMappedAttribute>() == null)
+                        && p.Name.ToLower() != "ispersisted" && p.GetCustomAttribute<NotMappedAttribute>() == null)
                     .Select(p => $"\"{p.Name.ToLower()}\" = @{p.Name.ToLower()}")
                     .ToList();
 
