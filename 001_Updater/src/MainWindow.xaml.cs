@@ -197,8 +197,7 @@ public partial class MainWindow : FluentWindow
 			// Step 1: Wait for Thor to exit
 			if (args.Pid.HasValue)
 			{
-				string closingMsg = "Waiting for Thor to close...";
-				SetStatus(closingMsg, $"Process ID: {args.Pid.Value}");
+				SetStatus("Waiting for Thor to close...", $"Process ID: {args.Pid.Value}");
 				UpdateLogger.Log($"Waiting for process {args.Pid.Value} to exit");
 				await WaitForProcessExitAsync(args.Pid.Value, TimeSpan.FromSeconds(30));
 				UpdateLogger.Log("Process exited");
