@@ -311,9 +311,9 @@ namespace SQLite
             {
                 // Nullable targets, such as int? or Guid?, convert to the underlying type
                 // recursively. A null value already returned null at the top.
-                if (Nullable.GetUnderlyingType(targetType) != null)
+                if (Nullable.GetUnderlyingType(targetType) is Type underlyingType)
                 {
-                    return ConvertValue(value, Nullable.GetUnderlyingType(targetType));
+                    return ConvertValue(value, underlyingType);
                 }
 
                 if (value is string strVal)
